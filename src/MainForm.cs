@@ -118,15 +118,14 @@ internal class MainForm : Form {
         reset.Click += delegate { bright.Reset(); contrast.Reset(); sat.Reset(); vib.Reset(); shadow.Reset(); };
         var sliders = new[] { bright, contrast, sat, vib, shadow };
         for (int i = 0; i < sliders.Length; i++) { sliders[i].SetBounds(34, 414 + 48 * i, 352, 48); }
-        var cur = new[] { Prefs.Num(p, "brightness", 0), Prefs.Num(p, "contrast", 100), Prefs.Num(p, "saturation", 100), Prefs.Num(p, "vibrance", 0) };
+        var cur = new[] { Prefs.Num(p, "brightness", 0), Prefs.Num(p, "contrast", 100), Prefs.Num(p, "saturation", 100), Prefs.Num(p, "vibrance", 0), 0 };
         for (int i = 0; i < profiles.Length; i++) {
             // Older prefs stored four values per profile, without shadow boost. When no five-value
             // entry exists, the four-value entry is padded with a 0 for shadow, so "1,2,3,4"
             // becomes 1,2,3,4,0.
             var old = Ints(p, "profile" + i, 4);
             // With no stored profile at all, profile 0 takes the legacy single-slider keys
-            // (brightness, contrast, saturation, vibrance). It has only four values, and p[4] is
-            // read from it later.
+            // (brightness, contrast, saturation, vibrance), with shadow boost at 0.
             profiles[i] = Ints(p, "profile" + i, 5) ?? (old != null ? old.Concat(new[] { 0 }).ToArray() : i == 0 ? cur : profiles[i]);
         }
         chips.SelectedIndexChanged += (s, e) => SelectProfile(chips.SelectedIndex);

@@ -12,8 +12,8 @@ using System.Windows.Forms;
 // by itself once the payment shows up; without one it shows the PC code to
 // send to the seller and takes the key that comes back.
 class KeyForm : Form {
-    const string BuyPage = "https://buy.stripe.com/PAYMENT_LINK_ID";
-    const string KeyServer = "https://keys.downloads.example";
+    public const string BuyPage = "https://buy.stripe.com/PAYMENT_LINK_ID";
+    public static readonly string KeyServer = Environment.GetEnvironmentVariable("ROBRUN_KEY_SERVER") ?? "https://keys.downloads.example";
     const int EM_SETCUEBANNER = 0x1501;
 
     static readonly Rectangle Card = new Rectangle(16, 70, 388, 264);
@@ -262,8 +262,8 @@ class KeyForm : Form {
 }
 
 static class Updater {
-    const string Site = "https://downloads.example/";
-    const string PublicKey = "RUNTMSAAAABHre4BR/+a8XdBEbaaZ006FrKPGaKnNUo/RkQ3usbw1302sF2Y7F9jfNA8NVKFxYa1X4jio8zWKCtGA3KbH/9O";
+    static readonly string Site = Environment.GetEnvironmentVariable("ROBRUN_UPDATE_SITE") ?? "https://downloads.example/";
+    public const string PublicKey = "RUNTMSAAAABHre4BR/+a8XdBEbaaZ006FrKPGaKnNUo/RkQ3usbw1302sF2Y7F9jfNA8NVKFxYa1X4jio8zWKCtGA3KbH/9O";
 
     public static Version Current { get { return typeof(Updater).Assembly.GetName().Version; } }
 
@@ -330,7 +330,7 @@ static class Updater {
         } catch { try { File.Delete(fresh); } catch { } return false; }
     }
 
-    static byte[] Get(string url, int timeoutMs) {
+    public static byte[] Get(string url, int timeoutMs) {
         // The OR adds TLS 1.2 without dropping protocols enabled elsewhere. .NET 4.5 doesn't
         // enable it by default.
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
