@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+
+// What the tests need beside the program's own code: starting a copy under Mono, reading back the
+// Windows stand-in's state, and closing another program's window as a window manager would.
+static class Helpers
+{
+    public static readonly string Dir = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+    [DllImport("gdi32.dll", CharSet = CharSet.Unicode)] public static extern IntPtr CreateDC(string driver, string device, string output, IntPtr init);
+    [DllImport("gdi32.dll")] public static extern bool DeleteDC(IntPtr hdc);
+    [DllImport("gdi32.dll")] public static extern bool GetDeviceGammaRamp(IntPtr hdc, ushort[] ramp);
+    [DllImport("Magnification.dll")] public static extern bool MagGetFullscreenColorEffect(float[] matrix);
+    delegate bool EnumProc(IntPtr hwnd, IntPtr lParam);
+    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr lParam);
+    [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr hwnd, out int pid);
+    [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr hwnd);
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+    [DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+    public static ushort[] Ramp()
+    {
+        var ramp = new ushort[768];
+        IntPtr dc = CreateDC(null, System.Windows.Forms.Screen.PrimaryScreen.DeviceName, null, IntPtr.Zero);
+        GetDeviceGammaRamp(dc, ramp);
+        DeleteDC(dc);
+        return ramp;
+    }
+
+    public static float[] Effect()
+    {
+        var m = new float[25];
+        MagGetFullscreenColorEffect(m);
+        return m;
+    }
+
+    // The visible top-level window of a process, or zero.
+    public static IntPtr WindowOf(int pid)
+    {
+        IntPtr found = IntPtr.Zero;
+        EnumWindows((w, l) => { int owner; GetWindowThreadProcessId(w, out owner); if (owner == pid && IsWindowVisible(w)) found = w; return found == IntPtr.Zero; }, IntPtr.Zero);
+        return found;
+    }
+
+    // The close box: WM_DELETE_WINDOW in a WM_PROTOCOLS client message.
+    public static void Close(IntPtr window)
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        // XClientMessageEvent on 64-bit: type, serial, send_event, display, window, message_type, format, data.l[5].
+        var e = new long[12];
+        e[0] = 33; e[3] = (long)display; e[4] = (long)window; e[5] = (long)XInternAtom(display, "WM_PROTOCOLS", false);
+        e[6] = 32; e[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
+        XSendEvent(display, window, false, IntPtr.Zero, e);
+        XFlush(display);
+        XCloseDisplay(display);
+    }
+
+    public static Process Start(string exe, string args, params string[] env)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(exe)
+        };
+        for (int i = 0; i + 1 < env.Length; i += 2) info.EnvironmentVariables[env[i]] = env[i + 1];
+        var p = Process.Start(info);
+        p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (p) Out(p).AppendLine(e.Data); };
+        p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (p) Out(p).AppendLine(e.Data); };
+        p.BeginOutputReadLine(); p.BeginErrorReadLine();
+        return p;
+    }
+
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Process, StringBuilder> outputs = new System.Runtime.CompilerServices.ConditionalWeakTable<Process, StringBuilder>();
+    static StringBuilder Out(Process p) { return outputs.GetOrCreateValue(p); }
+
+    // Everything the process has written to stdout and stderr so far.
+    public static string Output(Process p) { lock (p) return Out(p).ToString(); }
+
+    public static bool Until(Func<bool> done, int seconds = 20)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+        {
+            System.Windows.Forms.Application.DoEvents();
+            if (done()) return true;
+        }
+        return done();
+    }
+}
