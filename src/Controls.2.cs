@@ -115,7 +115,8 @@ class Picker : Painted
 
     protected override void OnLostFocus(EventArgs e)
     {
-        Close();
+        // Mono focuses a form it shows, even one that never activates: that's no reason to close.
+        if (popup == null || !popup.ContainsFocus) Close();
         base.OnLostFocus(e);
     }
 

@@ -481,6 +481,36 @@ static Window toplevel(Display *d, Window w)
     }
 }
 
+/* Under a window manager a program's window sits in the manager's frame. Windows has no such
+ * frames: the program's own window, the one the manager gave WM_STATE, stands for it. */
+static Window find_client(Display *d, Window w, int depth)
+{
+    Atom type = None;
+    int format;
+    unsigned long count, left;
+    unsigned char *prop = NULL;
+    Window root, parent, *kids = NULL, found = None;
+    unsigned n = 0;
+    XGetWindowProperty(d, w, XInternAtom(d, "WM_STATE", False), 0, 0, False, AnyPropertyType,
+                       &type, &format, &count, &left, &prop);
+    if (prop)
+        XFree(prop);
+    if (type != None)
+        return w;
+    if (depth > 0 && XQueryTree(d, w, &root, &parent, &kids, &n))
+        for (unsigned i = 0; i < n && found == None; i++)
+            found = find_client(d, kids[i], depth - 1);
+    if (kids)
+        XFree(kids);
+    return found;
+}
+
+static Window client(Display *d, Window top)
+{
+    Window c = top == None ? None : find_client(d, top, 2);
+    return c != None ? c : top;
+}
+
 BOOL EnumWindows(BOOL (*cb)(void *, intptr_t), intptr_t lparam)
 {
     Window *list = NULL;
@@ -495,7 +525,7 @@ BOOL EnumWindows(BOOL (*cb)(void *, intptr_t), intptr_t lparam)
             continue;
         list = realloc(list, (n + k) * sizeof *list);
         while (k) /* XQueryTree lists bottom first; Windows goes top first */
-            list[n++] = kids[--k];
+            list[n++] = client(d, kids[--k]);
         XFree(kids);
     }
     x_end();
@@ -579,7 +609,7 @@ void *GetForegroundWindow(void)
         return NULL;
     XGetInputFocus(d, &focus, &revert);
     if (focus != None && focus != PointerRoot)
-        top = toplevel(d, focus);
+        top = client(d, toplevel(d, focus));
     x_end();
     return (void *)top;
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Xunit;
 
 // What the tests need beside the program's own code: starting a copy under Mono, reading back the
 // Windows stand-in's state, and closing another program's window as a window manager would.
@@ -25,6 +26,7 @@ static class Helpers
     [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
     [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
     [DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+    [DllImport("libX11.so.6")] static extern int XIconifyWindow(IntPtr display, IntPtr window, int screen);
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
 
     public static ushort[] Ramp()
@@ -64,6 +66,15 @@ static class Helpers
         XCloseDisplay(display);
     }
 
+    // The title bar's minimize box: the window manager is asked to iconify the window.
+    public static void Minimize(IntPtr window)
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        XIconifyWindow(display, window, 0);
+        XFlush(display);
+        XCloseDisplay(display);
+    }
+
     public static Process Start(string exe, string args, params string[] env)
     {
         var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
@@ -92,5 +103,57 @@ static class Helpers
             if (done()) return true;
         }
         return done();
+    }
+}
+
+// A window as the program builds it, behind the licence gate, on a clean slate: no settings kept,
+// no autostart entry, and the game's files in a folder of the test's own.
+public abstract class WindowTest : IDisposable
+{
+    protected readonly string Home = Path.Combine(Path.GetTempPath(), "rrt-" + Guid.NewGuid().ToString("N"));
+    protected System.Windows.Forms.Form Main;
+
+    protected WindowTest()
+    {
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Prefs.Key, false);
+        Tweaks.SetStartWithWindows(false);
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+    }
+
+    protected void Open(bool hidden = false)
+    {
+        Main = new MainForm(hidden);
+        bool active = hidden;
+        Main.Activated += (s, e) => active = true;
+        Main.Show();
+        // The window manager puts a new window on the screen, in front, and it fades in.
+        Assert.True(Helpers.Until(() => active && (hidden || Helpers.WindowOf(Process.GetCurrentProcess().Id) != IntPtr.Zero && Main.Opacity == 1)));
+        // Mono sets the window's state properties a moment after the manager maps it.
+        Helpers.Until(() => false, 1);
+    }
+
+    public virtual void Dispose()
+    {
+        if (Main != null && !Main.IsDisposed) Main.Close();
+        Main?.Dispose();
+        // The window manager sees the window go, and the animations that were running end: the
+        // animation clock is the first test thread's, and the next test may run on another.
+        var clock = (System.Windows.Forms.Timer)typeof(Anim).GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        Helpers.Until(() => Helpers.WindowOf(Process.GetCurrentProcess().Id) == IntPtr.Zero && !clock.Enabled);
+        Directory.Delete(Home, true);
+    }
+
+    protected static T Get<T>(object o, string name) { return (T)Member(o.GetType(), name).GetValue(o); }
+    protected static void Set(object o, string name, object value) { Member(o.GetType(), name).SetValue(o, value); }
+    protected static object Call(object o, string name, params object[] args)
+    {
+        return o.GetType().GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Invoke(o, args);
+    }
+    protected static void Click(System.Windows.Forms.Control c) { Call(c, "OnClick", EventArgs.Empty); }
+
+    static System.Reflection.FieldInfo Member(Type t, string name)
+    {
+        return t.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
     }
 }
