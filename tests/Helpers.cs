@@ -75,11 +75,12 @@ static class Helpers
         XCloseDisplay(display);
     }
 
-    public static Process Start(string exe, string args, params string[] env)
+    // A program run as from a terminal: its output kept, its input ours to write.
+    public static Process Start(string program, string args, params string[] env)
     {
-        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+        var info = new ProcessStartInfo(program, args)
         {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(exe)
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Dir
         };
         for (int i = 0; i + 1 < env.Length; i += 2) info.EnvironmentVariables[env[i]] = env[i + 1];
         var p = Process.Start(info);
@@ -94,6 +95,27 @@ static class Helpers
 
     // Everything the process has written to stdout and stderr so far.
     public static string Output(Process p) { lock (p) return Out(p).ToString(); }
+
+    // Answers the first modal window that matches, once it is up.
+    public static IDisposable Answer(Func<System.Windows.Forms.Form, bool> which, Action<System.Windows.Forms.Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (s, e) =>
+        {
+            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Modal && which(f));
+            if (form == null) return;
+            timer.Dispose();
+            act(form);
+        };
+        timer.Start();
+        return timer;
+    }
+
+    // Mono's message box keeps its text in a field of its own.
+    public static string MessageText(System.Windows.Forms.Form box)
+    {
+        return (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+    }
 
     public static bool Until(Func<bool> done, int seconds = 20)
     {
@@ -135,7 +157,9 @@ public abstract class WindowTest : IDisposable
 
     public virtual void Dispose()
     {
-        if (Main != null && !Main.IsDisposed) Main.Close();
+        // A question left (a preset still waiting) is answered yes.
+        using (Helpers.Answer(f => f.GetType().Name == "MessageBoxForm", f => f.DialogResult = System.Windows.Forms.DialogResult.Yes))
+            if (Main != null && !Main.IsDisposed) Main.Close();
         Main?.Dispose();
         // The window manager sees the window go, and the animations that were running end: the
         // animation clock is the first test thread's, and the next test may run on another.

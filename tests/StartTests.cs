@@ -6,12 +6,12 @@ using Xunit;
 
 public class StartTests
 {
-    static readonly string Exe = Path.Combine(Helpers.Dir, "Program.exe");
+    const string Exe = "Program.exe";
 
     [Fact]
     public void WithoutAKeyTheActivationWindowOpensAndClosingItEndsTheProgram()
     {
-        using (var p = Helpers.Start(Exe, "", "ROBRUN_KEY_SERVER", "http://127.0.0.1:9", "ROBRUN_UPDATE_SITE", "http://127.0.0.1:9/"))
+        using (var p = Helpers.Start("mono", Exe, "ROBRUN_KEY_SERVER", "http://127.0.0.1:9", "ROBRUN_UPDATE_SITE", "http://127.0.0.1:9/"))
         {
             // The order-code hint is set as the activation window is shown.
             Assert.True(Helpers.Until(() => Helpers.Output(p).Contains("Order code, like")), Helpers.Output(p));
@@ -29,7 +29,7 @@ public class StartTests
     public void MakeIconWritesAWellFormedIcoFile()
     {
         string path = Path.Combine(Path.GetTempPath(), "rrt-" + Guid.NewGuid().ToString("N") + ".ico");
-        using (var p = Helpers.Start(Exe, "--make-icon \"" + path + "\""))
+        using (var p = Helpers.Start("mono", Exe + " --make-icon \"" + path + "\""))
             Assert.True(p.WaitForExit(30000) && p.ExitCode == 0);
         byte[] ico = File.ReadAllBytes(path);
         File.Delete(path);
@@ -49,7 +49,7 @@ public class StartTests
     [Fact]
     public void SelftestPassesEveryCheckBeforeMonosIconLimit()
     {
-        using (var p = Helpers.Start(Exe, "--selftest"))
+        using (var p = Helpers.Start("mono", Exe + " --selftest"))
         {
             Assert.True(p.WaitForExit(60000));
             string output = Helpers.Output(p);
