@@ -96,6 +96,23 @@ static class Helpers
     // Everything the process has written to stdout and stderr so far.
     public static string Output(Process p) { lock (p) return Out(p).ToString(); }
 
+    // A plain static web server over a folder (Python's), on a free port of this machine; it logs each request.
+    public static Process Serve(string dir, out string url)
+    {
+        var server = Start("python3", "-u -m http.server 0 --bind 127.0.0.1 --directory \"" + dir + "\"");
+        string port = null;
+        Assert.True(Until(() => (port = System.Text.RegularExpressions.Regex.Match(Output(server), @"port (\d+)").Groups[1].Value).Length > 0));
+        url = "http://127.0.0.1:" + port;
+        return server;
+    }
+
+    public static string Folder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rrt-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
     // Answers the first modal window that matches, once it is up.
     public static IDisposable Answer(Func<System.Windows.Forms.Form, bool> which, Action<System.Windows.Forms.Form> act)
     {
@@ -132,14 +149,13 @@ static class Helpers
 // no autostart entry, and the game's files in a folder of the test's own.
 public abstract class WindowTest : IDisposable
 {
-    protected readonly string Home = Path.Combine(Path.GetTempPath(), "rrt-" + Guid.NewGuid().ToString("N"));
+    protected readonly string Home = Helpers.Folder();
     protected System.Windows.Forms.Form Main;
 
     protected WindowTest()
     {
         Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Prefs.Key, false);
         Tweaks.SetStartWithWindows(false);
-        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
     }
 

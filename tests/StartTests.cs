@@ -4,24 +4,76 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-public class StartTests
+// Program's own starts, as a user runs them, against the stand-ins of the key server (an empty
+// folder) and of the update site (a version.txt the publisher didn't sign, and the program).
+public class StartTests : IDisposable
 {
     const string Exe = "Program.exe";
+    readonly string keys = Helpers.Folder(), site = Helpers.Folder(), keyUrl, siteUrl;
+    readonly Process keyServer, updateSite;
+
+    public StartTests()
+    {
+        File.Copy(Path.Combine(Helpers.Dir, "update-site", "version.txt"), Path.Combine(site, "version.txt"));
+        File.Copy(Path.Combine(Helpers.Dir, Exe), Path.Combine(site, "ROB RUN TWEAKER.exe"));
+        keyServer = Helpers.Serve(keys, out keyUrl);
+        updateSite = Helpers.Serve(site, out siteUrl);
+    }
+
+    public void Dispose()
+    {
+        keyServer.Kill(); updateSite.Kill();
+        Directory.Delete(keys, true); Directory.Delete(site, true);
+    }
+
+    Process Run(string exe, string args)
+    {
+        return Helpers.Start("mono", "\"" + exe + "\" " + args, "ROBRUN_KEY_SERVER", keyUrl, "ROBRUN_UPDATE_SITE", siteUrl + "/");
+    }
+
+    // The activation window is up once it has set its order-code hint; its close box ends the program.
+    static void CloseActivation(Process p)
+    {
+        Assert.True(Helpers.Until(() => Helpers.Output(p).Contains("Order code, like")), Helpers.Output(p));
+        IntPtr window = IntPtr.Zero;
+        Assert.True(Helpers.Until(() => (window = Helpers.WindowOf(p.Id)) != IntPtr.Zero));
+        Helpers.Close(window);
+        Assert.True(p.WaitForExit(20000));
+        Assert.Equal(0, p.ExitCode);
+        // The main window registers its hotkeys as it opens; it never did.
+        Assert.DoesNotContain("RegisterHotKey", Helpers.Output(p));
+    }
 
     [Fact]
-    public void WithoutAKeyTheActivationWindowOpensAndClosingItEndsTheProgram()
+    public void TheUpdateCheckRefusesAnUnsignedVersionAndWithoutAKeyOnlyTheActivationWindowOpens()
     {
-        using (var p = Helpers.Start("mono", Exe, "ROBRUN_KEY_SERVER", "http://127.0.0.1:9", "ROBRUN_UPDATE_SITE", "http://127.0.0.1:9/"))
+        byte[] before = File.ReadAllBytes(Path.Combine(Helpers.Dir, Exe));
+        using (var p = Run(Exe, ""))
         {
-            // The order-code hint is set as the activation window is shown.
-            Assert.True(Helpers.Until(() => Helpers.Output(p).Contains("Order code, like")), Helpers.Output(p));
-            IntPtr window = IntPtr.Zero;
-            Assert.True(Helpers.Until(() => (window = Helpers.WindowOf(p.Id)) != IntPtr.Zero));
-            Helpers.Close(window);
-            Assert.True(p.WaitForExit(20000));
-            Assert.Equal(0, p.ExitCode);
-            // The main window registers its hotkeys as it opens; it never did.
-            Assert.DoesNotContain("RegisterHotKey", Helpers.Output(p));
+            CloseActivation(p);
+            Assert.Contains("GET /version.txt", Helpers.Output(updateSite));
+            Assert.DoesNotContain("GET /ROB", Helpers.Output(updateSite));
+            Assert.Equal(before, File.ReadAllBytes(Path.Combine(Helpers.Dir, Exe)));
+            Assert.False(File.Exists(Path.Combine(Helpers.Dir, Exe + ".old")) || File.Exists(Path.Combine(Helpers.Dir, Exe + ".new")));
+            // Without an order code in its name, the window asks once for a key already paid for.
+            Assert.Contains("GET /key?pc=" + License.PcCode(), Helpers.Output(keyServer));
+        }
+        using (var p = Run(Exe, "--updated"))
+            CloseActivation(p);
+        Assert.Equal(1, Helpers.Output(updateSite).Split('\n').Count(l => l.Contains("GET /version.txt")));
+    }
+
+    [Fact]
+    public void AnOrderCodeInTheProgramsFileNameIsClaimedAsTheWindowOpens()
+    {
+        string named = Path.Combine(site, "ROB RUN TWEAKER (abcde-fgh23).exe");
+        File.Copy(Path.Combine(Helpers.Dir, Exe), named);
+        File.Copy(Path.Combine(Helpers.Dir, Exe + ".config"), named + ".config");
+        foreach (var file in new[] { "libwindows.so", "BouncyCastle.Cryptography.dll" }) File.Copy(Path.Combine(Helpers.Dir, file), Path.Combine(site, file));
+        using (var p = Run(named, "--updated"))
+        {
+            Assert.True(Helpers.Until(() => Helpers.Output(keyServer).Contains("GET /claim?order=ABCDE-FGH23&pc=" + License.PcCode())));
+            CloseActivation(p);
         }
     }
 
