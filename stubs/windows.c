@@ -7,6 +7,7 @@
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/extensions/XRes.h>
+#include <ctype.h>
 #include <dlfcn.h>
 #include <limits.h>
 #include <pthread.h>
@@ -403,28 +404,20 @@ BOOL GetDeviceGammaRamp(void *hdc, uint16_t *ramp)
 
 /* ---- user32: messages, hotkeys, system parameters ---- */
 
-static char *msg_names[256];
-static int nmsg;
-
+/* Windows keeps registered names in a table every process shares, so two programs that register
+ * one name get one number. Here each process works the number out from the name (case ignored,
+ * as Windows does), which gives every process the same one. */
 uint32_t RegisterWindowMessageW(const WCHAR *name)
 {
     char buf[256];
+    uint32_t hash = 2166136261u;
     if (!name || !*name)
         return 0;
     narrow(name, buf, sizeof buf);
-    for (int i = 0; i < nmsg; i++)
-        if (strcasecmp(msg_names[i], buf) == 0) /* Windows atoms ignore case */
-            return 0xC000 + i;
-    if (nmsg == 256 || !(msg_names[nmsg] = strdup(buf)))
-        return 0;
-    say("RegisterWindowMessage \"%s\" -> 0x%X", buf, 0xC000 + nmsg);
-    return 0xC000 + nmsg++;
-}
-
-/* Mono's windows are not Windows' windows: messages go nowhere. */
-BOOL PostMessage(void *hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
-{
-    return TRUE;
+    for (const char *c = buf; *c; c++)
+        hash = (hash ^ (unsigned char)tolower(*c)) * 16777619u;
+    say("RegisterWindowMessage \"%s\" -> 0x%X", buf, 0xC000 + hash % 0x4000);
+    return 0xC000 + hash % 0x4000;
 }
 
 intptr_t SendMessageW(void *hwnd, int32_t msg, intptr_t wparam, const WCHAR *lparam)
@@ -534,6 +527,41 @@ BOOL EnumWindows(BOOL (*cb)(void *, intptr_t), intptr_t lparam)
         go = cb((void *)list[i], lparam) != 0;
     free(list);
     return go;
+}
+
+/* A message posted to HWND_BROADCAST (0xFFFF) goes to every top-level window. Mono posts a
+ * message to one of its windows as a client message of its own type to that window, carrying
+ * the control's handle (the window inside it), the message and its two parameters: other
+ * programs' Mono windows are reached the same way. A message to one window is not delivered. */
+BOOL PostMessage(void *hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
+{
+    Window root, parent, *kids, *inner;
+    unsigned k = 0, n;
+    Display *d = (uintptr_t)hwnd == 0xFFFF ? x_begin() : NULL;
+    if (!d)
+        return TRUE;
+    XClientMessageEvent e = { ClientMessage };
+    e.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
+    e.format = 32;
+    e.data.l[1] = msg;
+    e.data.l[2] = wparam;
+    e.data.l[3] = lparam;
+    if (XQueryTree(d, DefaultRootWindow(d), &root, &parent, &kids, &k)) {
+        for (unsigned i = 0; i < k; i++) {
+            e.window = client(d, kids[i]);
+            if (!XQueryTree(d, e.window, &root, &parent, &inner, &n))
+                continue;
+            e.data.l[0] = n ? inner[0] : e.window;
+            if (inner)
+                XFree(inner);
+            XSendEvent(d, e.window, False, NoEventMask, (XEvent *)&e);
+        }
+        if (kids)
+            XFree(kids);
+    }
+    say("PostMessage HWND_BROADCAST msg 0x%X to %u windows", msg, k);
+    x_end();
+    return TRUE;
 }
 
 static uint32_t xres_pid(Display *d, Window w)

@@ -110,3 +110,21 @@ public class StartTests : IDisposable
         }
     }
 }
+
+public class SecondLaunchTests : WindowTest
+{
+    [Fact]
+    public void ASecondLaunchShowsTheFirstCopysWindowInsteadOfStarting()
+    {
+        bool fresh;
+        // The first copy as Program.Main runs it once activated: the mutex, then the main window, here from the tray.
+        using (new Mutex(true, "ROB RUN TWEAKER single instance", out fresh))
+        {
+            Assert.True(fresh);
+            Open(true);
+            using (var second = Helpers.Start("mono", "Program.exe"))
+                Assert.True(second.WaitForExit(20000) && second.ExitCode == 0);
+            Assert.True(Helpers.Until(() => Main.Visible));
+        }
+    }
+}
