@@ -135,6 +135,10 @@ public class GameResolutionTests : GameTest
         Assert.Equal(1, Res.Current(null).dmDisplayFixedOutput);
         Assert.Equal("1024x768@60", Prefs.Load()["gameRes"]);
         Assert.Equal("1", Prefs.Load()["gameStretch"]);
+        Click(Main.Controls.OfType<FlatButton>().Single(b => b.Text == "Native"));
+        Assert.Equal(own, Res.Current(null).dmPelsWidth);
+        Answer("Keep");
+        Click(Apply);
 
         Sizes.SelectedIndex = Sizes.Items.IndexOf("800 x 600");
         Answer("Revert");
