@@ -27,6 +27,9 @@ static class Game {
         { "hdr_setting", "false" }, { "bloom_setting", "false" }, { "settings_water_quality", "\"medium\"" }
     };
 
+    // Every key a preset sets: the user's own values of these are kept before the first preset.
+    static readonly string[] PresetKeys = Potato.Keys.Union(Competitive.Keys).ToArray();
+
     [StructLayout(LayoutKind.Sequential)]
     struct ProcessIdInfo { public IntPtr ProcessId; public ushort Length, MaximumLength; public IntPtr Buffer; }
     delegate bool EnumProc(IntPtr hwnd, IntPtr lParam);
@@ -199,9 +202,9 @@ static class Game {
         if (file == null) return NotFound;
         string problem = Load(file, out json);
         if (problem != null) return problem;
-        // The user's own values are kept once, before the first preset replaces them.
+        // Kept once, before the first preset replaces them.
         if (!File.Exists(Mine)) {
-            var own = Read(json, Potato.Keys.Union(Competitive.Keys));
+            var own = Read(json, PresetKeys);
             Directory.CreateDirectory(Path.GetDirectoryName(Mine));
             problem = Save(Mine, "{" + string.Join(",", own.Select(p => "\"" + p.Key + "\":" + p.Value).ToArray()) + "}");
             if (problem != null) return problem;
@@ -214,7 +217,7 @@ static class Game {
         if (file == null) return NotFound;
         if (!File.Exists(Mine)) return "Nothing to restore: your own graphics settings are still in place.";
         if ((problem = Load(file, out json)) != null || (problem = Load(Mine, out mine)) != null) return problem;
-        problem = Save(file, Patch(json, Read(mine, Potato.Keys.Union(Competitive.Keys))));
+        problem = Save(file, Patch(json, Read(mine, PresetKeys)));
         if (problem == null) File.Delete(Mine);
         return problem;
     }
