@@ -115,8 +115,9 @@ class Picker : Painted
 
     protected override void OnLostFocus(EventArgs e)
     {
-        // Mono focuses a form it shows, even one that never activates: that's no reason to close.
-        if (popup == null || !popup.ContainsFocus) Close();
+        // Mono focuses a form it shows, even one that never activates, and the window manager
+        // focuses it when it is clicked, before the click arrives: neither is a reason to close.
+        if (popup == null || !popup.ContainsFocus && !popup.Bounds.Contains(MousePosition)) Close();
         base.OnLostFocus(e);
     }
 
@@ -233,7 +234,8 @@ class PickerPopup : Form, IMessageFilter
         }
     }
 
-    void CloseNow(object sender, EventArgs e) { Close(); }
+    // Under Mono a click on the popup activates it, and so deactivates the main window.
+    void CloseNow(object sender, EventArgs e) { if (ActiveForm != this) Close(); }
 
     protected override bool ShowWithoutActivation { get { return true; } }
 
@@ -271,6 +273,7 @@ class PickerPopup : Form, IMessageFilter
         if (Anim.On) Opacity = 0;   // shown invisible, then revealed with the window's own fade
         // showActivate == false → ShowWindow(SW_SHOWNOACTIVATE)
         Show(main);
+        owner.Focus();   // Mono focuses the form it shows; keys are the picker's
         // Needs the handle, so it comes after Show.
         Theme.RoundCorners(Handle);
         // Runs after Show so the list's final Height drives the centring.

@@ -59,7 +59,7 @@ internal class MainForm : Form {
     readonly Toggle startup = new Toggle("Start with Windows");
     readonly StatusText extraStatus = new StatusText { Bounds = new Rectangle(34, 846, 352, 18), BackColor = Theme.Card, ForeColor = Theme.Muted, Font = Theme.Small };
     readonly string gameExe = Game.Exe();
-    bool running, appActive, profileRes;
+    bool running, appActive, profileRes, hasSettings;
     string gameRes;
     bool gameStretch;
     readonly Segmented chips = new Segmented("Day", "Night", "Custom") { Bounds = new Rectangle(184, 384, 168, 28), AccessibleName = "Color profile" };
@@ -111,7 +111,7 @@ internal class MainForm : Form {
         launch.Click += delegate { try { Process.Start("steam://rungameid/" + 4262460); } catch (Win32Exception) { ShowGame("Couldn't start ROB RUN. Is Steam installed?", null); } };
         share.Click += delegate { using (var f = new ShareForm(MyShareCode(), UseShare)) f.ShowDialog(this); };
         watch.Tick += (s, e) => Tick();
-        bool hasSettings = Game.SettingsFile() != null;
+        hasSettings = Game.SettingsFile() != null;
         potato.Enabled = pvp.Enabled = mine.Enabled = hasSettings;
         ShowGame(hasSettings ? null : "ROB RUN's settings weren't found. Start the game once first.", "Click any time, even in a match. Applies on ROB RUN's next start.");
         var reset = new FlatButton("", false) { Ghost = true, Icon = Icons.Reset, Bounds = new Rectangle(358, 384, 28, 28), AccessibleName = "Reset sliders" };
@@ -523,7 +523,7 @@ internal class MainForm : Form {
         var preset = c.Preset == "potato" ? potato : c.Preset == "pvp" ? pvp : null;
         // The preset is skipped when it is already active, already queued, or disabled because no
         // settings file exists. A second call on a queued preset would cancel it.
-        if (preset != null && preset.Enabled && queued != preset && Game.Active() != c.Preset) {
+        if (preset != null && hasSettings && queued != preset && Game.Active() != c.Preset) {
             PickPreset(preset);
             result = result + " " + gameStatus.Text;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -161,6 +162,34 @@ public class GameResolutionTests : GameTest
 
         QuitGame();
         Assert.Equal(own, Res.Current(null).dmPelsWidth);
+    }
+
+    // Real clicks and keys through the X server, with the game in front as it comes when it starts.
+    [Fact]
+    public void APickersListPicksTheClickedItemClosesOnEscapeAndWhenAnotherProgramComesToTheFront()
+    {
+        Open();
+        StartGame();
+        var monitors = Get<Picker>(Main, "monitorPick");
+        Func<Picker, Point> middle = p => p.PointToScreen(new Point(p.Width / 2, p.Height / 2));
+        Func<Picker, Point> secondItem = p => Get<Form>(p, "popup").Controls[0].PointToScreen(new Point(40, PickerList.Pad + PickerList.RowH * 3 / 2));
+        Assert.True(Helpers.Until(() => Get<bool>(Main, "gameFocused")));
+        Helpers.ClickAt(middle(Sizes));
+        Helpers.ClickAt(secondItem(Sizes));
+        Assert.Equal(Sizes.Items[1], Sizes.Shown);
+
+        Helpers.ClickAt(middle(Sizes));
+        Assert.True(Sizes.IsOpen);
+        Helpers.Press("Escape");
+        Assert.False(Sizes.IsOpen);
+
+        Helpers.ClickAt(middle(monitors));
+        QuitGame();
+        StartGame();
+        Assert.True(Helpers.Until(() => Get<bool>(Main, "gameFocused") && !monitors.IsOpen));
+        Helpers.ClickAt(middle(monitors));
+        Helpers.ClickAt(secondItem(monitors));
+        Assert.Equal("Monitor 1", monitors.Shown);
     }
 
     [Fact]

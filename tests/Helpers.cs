@@ -28,6 +28,11 @@ static class Helpers
     [DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
     [DllImport("libX11.so.6")] static extern int XIconifyWindow(IntPtr display, IntPtr window, int screen);
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] static extern IntPtr XStringToKeysym(string name);
+    [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libXtst.so.6")] static extern bool XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+    [DllImport("libXtst.so.6")] static extern bool XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
+    [DllImport("libXtst.so.6")] static extern bool XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
 
     public static ushort[] Ramp()
     {
@@ -73,6 +78,28 @@ static class Helpers
         XIconifyWindow(display, window, 0);
         XFlush(display);
         XCloseDisplay(display);
+    }
+
+    // A click of the mouse's left button at a point of the screen, through the X server.
+    public static void ClickAt(System.Drawing.Point at)
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        XTestFakeMotionEvent(display, -1, at.X, at.Y, UIntPtr.Zero);
+        XTestFakeButtonEvent(display, 1, true, UIntPtr.Zero);
+        XTestFakeButtonEvent(display, 1, false, (UIntPtr)100);
+        XCloseDisplay(display);
+        Until(() => false, 1);
+    }
+
+    // Keys pressed together through the X server, by their X names: Press("Control_L", "Shift_L", "F1").
+    public static void Press(params string[] keys)
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        var codes = keys.Select(k => XKeysymToKeycode(display, XStringToKeysym(k))).ToArray();
+        foreach (var code in codes) XTestFakeKeyEvent(display, code, true, UIntPtr.Zero);
+        foreach (var code in codes.Reverse()) XTestFakeKeyEvent(display, code, false, UIntPtr.Zero);
+        XCloseDisplay(display);
+        Until(() => false, 1);
     }
 
     // A program run as from a terminal: its output kept, its input ours to write.

@@ -112,28 +112,38 @@ public class WindowJobsTests : WindowTest
         var back = ShareCode.Parse(mine.ToString());
         Assert.Equal(new[] { 5, 90, 110, 10, 20 }, back.Color);
         Assert.Equal(1024, back.Width);
-        using (var share = new ShareForm((ShareCode)mine, code => (string)Call(Main, "UseShare", code)))
+        // The Share button opens the box as a modal dialog; it is worked while it is up.
+        var said = new List<string>();
+        bool useTakesAnything = true;
+        using (Helpers.Answer(f => f is ShareForm, f =>
         {
-            share.Show();
-            var friend = Get<TextBox>(share, "friend");
-            var use = Get<FlatButton>(share, "use");
-            var status = Get<StatusText>(share, "status");
+            var friend = Get<TextBox>(f, "friend");
+            var use = Get<FlatButton>(f, "use");
+            var status = Get<StatusText>(f, "status");
             friend.Text = "hello";
-            Assert.False(use.Enabled);
-            Assert.Equal("That isn't a settings code. They start with RRS-.", status.Text);
+            useTakesAnything = use.Enabled;
+            said.Add(status.Text);
             friend.Text = new ShareCode { Color = new[] { -10, 120, 80, 0, 40 }, Width = 800, Height = 600, Preset = "pvp" }.ToString();
-            Assert.Equal("This code has: screen color, 800 x 600, Competitive PvP graphics.", status.Text);
+            said.Add(status.Text);
             Click(use);
-            Assert.StartsWith("Their color is now your Custom profile. 800 x 600 is picked", status.Text);
-            Assert.Equal(2, Get<Segmented>(Main, "chips").SelectedIndex);
-            Assert.Equal("800 x 600", Get<Picker>(Main, "res").Shown);
-            Assert.Equal("pvp", Game.Active());
+            said.Add(status.Text);
             friend.Text = new ShareCode { Width = 1000, Height = 700 }.ToString();
             Click(use);
-            Assert.EndsWith("Your monitor has no 1000 x 700.", status.Text);
-            Click(Get<FlatButton>(share, "copy"));
-            Assert.Equal(mine.ToString(), Clipboard.GetText());
-        }
+            said.Add(status.Text);
+            Click(Get<FlatButton>(f, "copy"));
+            f.Close();
+        }))
+            Click(Get<FlatButton>(Main, "share"));
+        Assert.False(useTakesAnything);
+        Assert.Equal("That isn't a settings code. They start with RRS-.", said[0]);
+        Assert.Equal("This code has: screen color, 800 x 600, Competitive PvP graphics.", said[1]);
+        Assert.StartsWith("Their color is now your Custom profile. 800 x 600 is picked", said[2]);
+        Assert.EndsWith("Competitive PvP saved. Start ROB RUN to see it.", said[2]);
+        Assert.Equal(2, Get<Segmented>(Main, "chips").SelectedIndex);
+        Assert.Equal("800 x 600", Get<Picker>(Main, "res").Shown);
+        Assert.Equal("pvp", Game.Active());
+        Assert.EndsWith("Your monitor has no 1000 x 700.", said[3]);
+        Assert.Equal(mine.ToString(), Clipboard.GetText());
     }
 }
 
