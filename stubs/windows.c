@@ -4,12 +4,15 @@
  * its own "system" state (display modes, gamma, colour effect, power plan,
  * mouse settings...) in the process; other processes' windows come from the
  * X server.  Every call that changes state logs one line to stderr. */
+#include <X11/XKBlib.h>
 #include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <X11/Xatom.h>
 #include <X11/extensions/XRes.h>
 #include <ctype.h>
 #include <dlfcn.h>
 #include <limits.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdarg.h>
 #include <stddef.h>
@@ -107,8 +110,12 @@ static XErrorHandler x_prev;
 
 /* Xlib's error handler is process-wide: swallow errors on our connection
  * (windows vanish under us), hand the rest to whoever had it (Mono). */
+static int grab_refused;
+
 static int x_error(Display *d, XErrorEvent *e)
 {
+    if (d == xd && e->error_code == BadAccess) /* another program holds a key we grab */
+        grab_refused = 1;
     return d == xd || !x_prev ? 0 : x_prev(d, e);
 }
 
@@ -428,12 +435,6 @@ intptr_t SendMessageW(void *hwnd, int32_t msg, intptr_t wparam, const WCHAR *lpa
     return 0;
 }
 
-BOOL RegisterHotKey(void *hwnd, int32_t id, int32_t mods, int32_t vk)
-{
-    say("RegisterHotKey hwnd %p id %d mods 0x%X vk 0x%X (never fires)", hwnd, id, mods, vk);
-    return TRUE;
-}
-
 static int32_t mouse[3] = { 6, 10, 1 };
 static BOOL client_area_animation = TRUE;
 
@@ -529,32 +530,40 @@ BOOL EnumWindows(BOOL (*cb)(void *, intptr_t), intptr_t lparam)
     return go;
 }
 
-/* A message posted to HWND_BROADCAST (0xFFFF) goes to every top-level window. Mono posts a
- * message to one of its windows as a client message of its own type to that window, carrying
- * the control's handle (the window inside it), the message and its two parameters: other
- * programs' Mono windows are reached the same way. A message to one window is not delivered. */
+/* Mono posts a message to one of its windows as a client message of its own type to that
+ * window, carrying the control's handle (the window inside it), the message and its two
+ * parameters: other programs' Mono windows are reached the same way. */
+static void post(Display *d, Window to, Window handle, uint32_t msg, uintptr_t wparam,
+                 intptr_t lparam)
+{
+    XClientMessageEvent e = { ClientMessage };
+    e.window = to;
+    e.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
+    e.format = 32;
+    e.data.l[0] = handle;
+    e.data.l[1] = msg;
+    e.data.l[2] = wparam;
+    e.data.l[3] = lparam;
+    XSendEvent(d, to, False, NoEventMask, (XEvent *)&e);
+}
+
+/* A message posted to HWND_BROADCAST (0xFFFF) goes to every top-level window. A message to one
+ * window is not delivered. */
 BOOL PostMessage(void *hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
 {
-    Window root, parent, *kids, *inner;
+    Window root, parent, *kids, *inner, top;
     unsigned k = 0, n;
     Display *d = (uintptr_t)hwnd == 0xFFFF ? x_begin() : NULL;
     if (!d)
         return TRUE;
-    XClientMessageEvent e = { ClientMessage };
-    e.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
-    e.format = 32;
-    e.data.l[1] = msg;
-    e.data.l[2] = wparam;
-    e.data.l[3] = lparam;
     if (XQueryTree(d, DefaultRootWindow(d), &root, &parent, &kids, &k)) {
         for (unsigned i = 0; i < k; i++) {
-            e.window = client(d, kids[i]);
-            if (!XQueryTree(d, e.window, &root, &parent, &inner, &n))
+            top = client(d, kids[i]);
+            if (!XQueryTree(d, top, &root, &parent, &inner, &n))
                 continue;
-            e.data.l[0] = n ? inner[0] : e.window;
+            post(d, top, n ? inner[0] : top, msg, wparam, lparam);
             if (inner)
                 XFree(inner);
-            XSendEvent(d, e.window, False, NoEventMask, (XEvent *)&e);
         }
         if (kids)
             XFree(kids);
@@ -562,6 +571,116 @@ BOOL PostMessage(void *hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
     say("PostMessage HWND_BROADCAST msg 0x%X to %u windows", msg, k);
     x_end();
     return TRUE;
+}
+
+/* ---- user32: hotkeys, grabbed on the X server ---- */
+
+/* Windows delivers a registered hotkey whichever window is in front: WM_HOTKEY, with the id in
+ * wParam and the modifiers and key in lParam, posted to the window that registered it. Here the
+ * key is grabbed on the root window, also with Caps Lock and Num Lock (Mod2) on, and a thread
+ * posts the message when it is pressed. A hotkey ends with its window, as on Windows. */
+#define MOD_ALT 1
+#define MOD_CONTROL 2
+#define MOD_SHIFT 4
+#define MOD_WIN 8
+#define MOD_NOREPEAT 0x4000
+#define WM_HOTKEY 0x312
+
+typedef struct {
+    Window hwnd;
+    int32_t id, mods, vk, down;
+    KeyCode code;
+    unsigned state;
+} Hotkey;
+
+static Hotkey hotkeys[32];
+static int nhotkeys;
+
+static void hotkey_grab(Display *d, int i, Bool grab)
+{
+    static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+    for (int l = 0; l < 4; l++) {
+        if (grab)
+            XGrabKey(d, hotkeys[i].code, hotkeys[i].state | locks[l], DefaultRootWindow(d), False,
+                     GrabModeAsync, GrabModeAsync);
+        else
+            XUngrabKey(d, hotkeys[i].code, hotkeys[i].state | locks[l], DefaultRootWindow(d));
+    }
+}
+
+/* With our connection held: a key press posts its WM_HOTKEY (once while held, for
+ * MOD_NOREPEAT), a window's end drops its hotkeys. */
+static void hotkey_events(Display *d)
+{
+    XEvent e;
+    while (XPending(d)) {
+        XNextEvent(d, &e);
+        for (int i = 0; i < nhotkeys; i++) {
+            if (e.type == DestroyNotify && e.xdestroywindow.window == hotkeys[i].hwnd) {
+                hotkey_grab(d, i, False);
+                hotkeys[i--] = hotkeys[--nhotkeys];
+            } else if (e.type == KeyRelease && e.xkey.keycode == hotkeys[i].code) {
+                hotkeys[i].down = 0;
+            } else if (e.type == KeyPress && e.xkey.keycode == hotkeys[i].code &&
+                       (e.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask)) ==
+                           hotkeys[i].state &&
+                       !(hotkeys[i].down++ && (hotkeys[i].mods & MOD_NOREPEAT))) {
+                post(d, hotkeys[i].hwnd, hotkeys[i].hwnd, WM_HOTKEY, hotkeys[i].id,
+                     (hotkeys[i].vk << 16) | (hotkeys[i].mods & 0xF));
+                say("WM_HOTKEY id %d to hwnd %p", hotkeys[i].id, (void *)hotkeys[i].hwnd);
+            }
+        }
+    }
+}
+
+static void *hotkey_thread(void *unused)
+{
+    struct pollfd p = { ConnectionNumber(xd), POLLIN };
+    for (;;) {
+        poll(&p, 1, 100); /* also wakes for events another call has already read */
+        if (x_begin()) {
+            hotkey_events(xd);
+            x_end();
+        }
+    }
+    return NULL;
+}
+
+/* Only the function keys, which are what the program registers. */
+BOOL RegisterHotKey(void *hwnd, int32_t id, int32_t mods, int32_t vk)
+{
+    static pthread_t thread;
+    Display *d = vk >= 0x70 && vk <= 0x87 && nhotkeys < 32 ? x_begin() : NULL;
+    if (!d)
+        return FALSE;
+    XSync(d, False);
+    hotkey_events(d); /* windows that have ended give their keys back first */
+    Hotkey *h = &hotkeys[nhotkeys];
+    *h = (Hotkey){ (Window)hwnd, id, mods, vk, 0, XKeysymToKeycode(d, XK_F1 + vk - 0x70),
+                   (mods & MOD_ALT ? Mod1Mask : 0) | (mods & MOD_CONTROL ? ControlMask : 0) |
+                       (mods & MOD_SHIFT ? ShiftMask : 0) | (mods & MOD_WIN ? Mod4Mask : 0) };
+    BOOL ok = h->code != 0;
+    for (Hotkey *had = hotkeys; had < h; had++) /* this program has the keys already */
+        ok &= had->code != h->code || had->state != h->state;
+    if (ok) {
+        grab_refused = 0;
+        hotkey_grab(d, nhotkeys, True);
+        XSync(d, False);
+        ok = !grab_refused;
+    }
+    if (ok) {
+        XSelectInput(d, (Window)hwnd, StructureNotifyMask);
+        if (!nhotkeys++) {
+            XkbSetDetectableAutoRepeat(d, True, NULL);
+            pthread_create(&thread, NULL, hotkey_thread, NULL);
+        }
+    } else if (grab_refused) {
+        hotkey_grab(d, nhotkeys, False);
+    }
+    say("RegisterHotKey hwnd %p id %d mods 0x%X vk 0x%X%s", hwnd, id, mods, vk,
+        ok ? "" : " (refused: the keys are taken)");
+    x_end();
+    return ok;
 }
 
 static uint32_t xres_pid(Display *d, Window w)

@@ -64,6 +64,7 @@ public class ScreenColorTests : WindowTest
         Assert.Equal(0, Helpers.Ramp()[0]);
     }
 
+    // The keys are pressed through the X server, as on a keyboard.
     [Fact]
     public void HotkeysAndTheTrayTurnTheColorOffAndOnAndPickTheNextProfile()
     {
@@ -71,18 +72,24 @@ public class ScreenColorTests : WindowTest
         Call(Main, "OnActivated", EventArgs.Empty);
         Slider("bright").Value = -20;
         var on = Filter.Matrix(-0.1f, 1, 1);
-        var hotkey = new Message { Msg = 0x312, WParam = (IntPtr)1 };
-        Call(Main, "WndProc", hotkey);
+        Helpers.Press("Control_L", "Shift_L", "F1");
         Assert.Equal(Filter.Matrix(0, 1, 1), Helpers.Effect());
+        Helpers.Press("Control_L", "Shift_L", "F1");
+        Assert.Equal(on, Helpers.Effect());
         var tray = Get<NotifyIcon>(Main, "tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Screen color on");
         tray.PerformClick();
-        Assert.Equal(on, Helpers.Effect());
-        Call(Main, "WndProc", new Message { Msg = 0x312, WParam = (IntPtr)2 });
-        Assert.Equal(1, Get<Segmented>(Main, "chips").SelectedIndex);
-        // With neither this app nor the game in front, the colour is off.
-        Slider("bright").Value = 30;
-        Call(Main, "OnDeactivate", EventArgs.Empty);
         Assert.Equal(Filter.Matrix(0, 1, 1), Helpers.Effect());
+        tray.PerformClick();
+        // With neither this app nor the game in front, the colour is off, and the keys still work.
+        using (var other = new Form { Text = "another program" })
+        {
+            other.Show();
+            other.Activate();
+            Assert.True(Helpers.Until(() => !Get<bool>(Main, "appActive")));
+            Assert.Equal(Filter.Matrix(0, 1, 1), Helpers.Effect());
+            Helpers.Press("Control_L", "Shift_L", "F2");
+            Assert.Equal(1, Get<Segmented>(Main, "chips").SelectedIndex);
+        }
     }
 }
 
