@@ -108,10 +108,10 @@ static int xd_tried;
 static pthread_mutex_t xlock = PTHREAD_MUTEX_INITIALIZER;
 static XErrorHandler x_prev;
 
-/* Xlib's error handler is process-wide: swallow errors on our connection
- * (windows vanish under us), hand the rest to whoever had it (Mono). */
 static int grab_refused;
 
+/* Xlib's error handler is process-wide: swallow errors on our connection
+ * (windows vanish under us), hand the rest to whoever had it (Mono). */
 static int x_error(Display *d, XErrorEvent *e)
 {
     if (d == xd && e->error_code == BadAccess) /* another program holds a key we grab */
@@ -409,7 +409,7 @@ BOOL GetDeviceGammaRamp(void *hdc, uint16_t *ramp)
     return TRUE;
 }
 
-/* ---- user32: messages, hotkeys, system parameters ---- */
+/* ---- user32: messages, system parameters ---- */
 
 /* Windows keeps registered names in a table every process shares, so two programs that register
  * one name get one number. Here each process works the number out from the name (case ignored,
