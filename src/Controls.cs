@@ -142,6 +142,7 @@ class FlatButton : Painted
             // Restores the saved clip so the focus ring and label drawn afterwards are not
             // confined to the rounded shape.
             g.Clip = clip;
+            clip.Dispose();
         }
     }
 

@@ -702,7 +702,7 @@ internal class MainForm : Form {
         f.HandleCreated += (s, e) => Theme.DarkTitle(f.Handle);
         f.Shown += (s, e) => keep.Focus();
         f.Controls.AddRange(new Control[] { label, revert, keep });
-        using (var timer = new Timer { Interval = 1000 }) {
+        using (f) using (var timer = new Timer { Interval = 1000 }) {
             timer.Tick += (s, e) => { if (--left <= 0) f.DialogResult = DialogResult.No; else label.Text = "Keep this resolution?\nReverting in " + left + " s."; };
             timer.Start();
             return f.ShowDialog(this) == DialogResult.Yes;
