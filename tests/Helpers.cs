@@ -17,10 +17,6 @@ static class Helpers
     [DllImport("gdi32.dll")] public static extern bool DeleteDC(IntPtr hdc);
     [DllImport("gdi32.dll")] public static extern bool GetDeviceGammaRamp(IntPtr hdc, ushort[] ramp);
     [DllImport("Magnification.dll")] public static extern bool MagGetFullscreenColorEffect(float[] matrix);
-    delegate bool EnumProc(IntPtr hwnd, IntPtr lParam);
-    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr lParam);
-    [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr hwnd, out int pid);
-    [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr hwnd);
 
     [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
     [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
@@ -53,9 +49,7 @@ static class Helpers
     // The visible top-level window of a process, or zero.
     public static IntPtr WindowOf(int pid)
     {
-        IntPtr found = IntPtr.Zero;
-        EnumWindows((w, l) => { int owner; GetWindowThreadProcessId(w, out owner); if (owner == pid && IsWindowVisible(w)) found = w; return found == IntPtr.Zero; }, IntPtr.Zero);
-        return found;
+        return Game.Window(new[] { pid });
     }
 
     // The close box: WM_DELETE_WINDOW in a WM_PROTOCOLS client message.
