@@ -11,7 +11,7 @@ using Microsoft.Win32;
 // ROB RUN itself: its Steam install, its processes and windows, and the graphics presets
 // written into its settings file.
 static class Game {
-    const int AppId = 4262460;
+    public const int AppId = 4262460;
     const string Name = "ROB RUN";
     const string NotFound = "ROB RUN's settings weren't found. Start the game once first.";
     const int SystemProcessIdInformation = 88, STATUS_INFO_LENGTH_MISMATCH = unchecked((int)0xC0000004);

@@ -20,7 +20,7 @@ internal class MainForm : Form {
     static readonly Rectangle ResCard = new Rectangle(16, 70, 388, 148), GameCard = new Rectangle(16, 230, 388, 134), ColorCard = new Rectangle(16, 376, 388, 316), ExtraCard = new Rectangle(16, 704, 388, 168);
     static readonly Rectangle Field = new Rectangle(34, 114, 352, 36);
     static readonly Rectangle[] Cards = { ResCard, GameCard, ColorCard, ExtraCard };
-    static readonly string Dot = " " + '·' + " ";
+    const string Dot = " · ";
     [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr hwnd, int id, int modifiers, int key);
     readonly Picker res = new Picker { Bounds = Field, AccessibleName = "Resolution" };
     List<Tuple<int, int, int>> sizes = new List<Tuple<int, int, int>>();
@@ -84,10 +84,10 @@ internal class MainForm : Form {
         // game ran doesn't leave pointer precision off.
         var mouse = Ints(p, "mouseRestore", 3);
         if (mouse != null) Tweaks.MouseRestore(mouse);
-        Guid board;
+        Guid plan;
         // A power plan GUID left over from a previous run is restored at startup, so a crash while
         // boosted doesn't leave the High performance plan in place.
-        if (p.ContainsKey("powerRestore") && Guid.TryParse(p["powerRestore"], out board)) Tweaks.PowerRestore(board);
+        if (p.ContainsKey("powerRestore") && Guid.TryParse(p["powerRestore"], out plan)) Tweaks.PowerRestore(plan);
         // If shadow boost was still active when the app last saved, the gamma ramp is put back to
         // linear before anything else runs.
         if (Prefs.Num(p, "gammaRestore", 0) == 1) Gamma.Linear();
@@ -98,8 +98,8 @@ internal class MainForm : Form {
         // Index 0 is "Game's monitor"; the other indexes are shifted by one, and the Math.Min
         // clamp keeps the lookup in range if a monitor went away after the list was filled.
         monitorPick.SelectedIndexChanged += (s, e) => SetMonitor(monitorPick.SelectedIndex <= 0 ? Follow : Res.Monitors()[Math.Min(monitorPick.SelectedIndex, Res.Monitors().Count) - 1].DeviceName);
-        int w, h, b;
-        if (p.ContainsKey("gameRes") && Res.Parse(p["gameRes"], out w, out h, out b)) { gameRes = p["gameRes"]; gameStretch = Prefs.Num(p, "gameStretch", 0) == 1; SelectSize(w, h); stretch.Checked = gameStretch; }
+        int w, h, hz;
+        if (p.ContainsKey("gameRes") && Res.Parse(p["gameRes"], out w, out h, out hz)) { gameRes = p["gameRes"]; gameStretch = Prefs.Num(p, "gameStretch", 0) == 1; SelectSize(w, h); stretch.Checked = gameStretch; }
         stretch.SetBounds(30, 165, 156, 30);
         sizeHelp.SetBounds(ResCard.X + 50 + TextRenderer.MeasureText("Resolution", Theme.Head).Width + 2, 79, 26, 26);
         sizeHelp.Click += (s, e) => { pendingTip = SizeHelp; tips.Show(pendingTip, sizeHelp, 0, sizeHelp.Height + 6, 15000); };
@@ -108,7 +108,7 @@ internal class MainForm : Form {
         native.Click += (s, e) => NativeAll(); apply.Click += ApplyResolution;
         potato.Click += (s, e) => PickPreset(potato); pvp.Click += (s, e) => PickPreset(pvp);
         mine.Click += (s, e) => Pick(mine, Game.Restore, "Your own graphics settings are back.", "Your settings come back when ROB RUN closes. Keep this open.");
-        launch.Click += delegate { try { Process.Start("steam://rungameid/" + 4262460); } catch (Win32Exception) { ShowGame("Couldn't start ROB RUN. Is Steam installed?", null); } };
+        launch.Click += delegate { try { Process.Start("steam://rungameid/" + Game.AppId); } catch (Win32Exception) { ShowGame("Couldn't start ROB RUN. Is Steam installed?", null); } };
         share.Click += delegate { using (var f = new ShareForm(MyShareCode(), UseShare)) f.ShowDialog(this); };
         watch.Tick += (s, e) => Tick();
         hasSettings = Game.SettingsFile() != null;
@@ -410,10 +410,10 @@ internal class MainForm : Form {
     }
 
     void Sync() {
-        string gpuProblem = null;
+        string powerProblem = null;
         if (running && noAccel.Checked) Tweaks.MouseOff();
         else Tweaks.MouseRestore(Tweaks.SavedMouse);
-        if (running && power.Checked) gpuProblem = Tweaks.PowerBoost();
+        if (running && power.Checked) powerProblem = Tweaks.PowerBoost();
         else Tweaks.PowerRestore(Tweaks.SavedPower);
         bool target = running && autoProfile.Checked && gameRes != null;
         // The monitor is known when one was chosen, or when the game window was found. After 10
@@ -434,15 +434,15 @@ internal class MainForm : Form {
         ShowColorHint();
         UpdateFilter();
         SavePrefs();
-        ShowExtras(gpuProblem);
+        ShowExtras(powerProblem);
     }
 
     void ApplyGameRes() {
-        int w, h, b;
-        if (!Res.Parse(gameRes, out w, out h, out b)) return;
+        int w, h, hz;
+        if (!Res.Parse(gameRes, out w, out h, out hz)) return;
         string device = TargetDevice();
         var cur = Res.Current(device);
-        var want = Res.Make(device, w, h, b, gameStretch);
+        var want = Res.Make(device, w, h, hz, gameStretch);
         // Nothing changes when the size and refresh rate already match, so no extra mode switch
         // (and screen flash) happens.
         if (cur.dmPelsWidth == w && cur.dmPelsHeight == h && cur.dmDisplayFrequency == want.dmDisplayFrequency) return;
@@ -554,9 +554,8 @@ internal class MainForm : Form {
         // interval, for a settings file that may still be locked right after exit. Other errors
         // end the retry at once.
         if (error != null && error.StartsWith("Couldn't save") && ++tries < 10) return;
-        string okText = queuedOk;
         Unqueue();
-        ShowGame(error, okText);
+        ShowGame(error, queuedOk);
         if (error == null) Pulse(GamePulse, Theme.Green);
     }
 
@@ -645,12 +644,12 @@ internal class MainForm : Form {
         else Filter.Set(0, 1, 1);
         // Shadow boost goes through the gamma ramp on its own; the result tells whether Windows
         // took the ramp.
-        bool overlay = Gamma.Set(active ? shadow.Value / 100f : 0);
+        bool accepted = Gamma.Set(active ? shadow.Value / 100f : 0);
         // Prefs are saved whenever gamma becomes active or inactive, so a crash leaves a record to
         // undo it on the next start.
         if (had != Gamma.Active) SavePrefs();
         // The hint is refreshed only when the accepted or refused state flips.
-        if (overlay == gammaRefused) { gammaRefused = !overlay; ShowColorHint(); }
+        if (accepted == gammaRefused) { gammaRefused = !accepted; ShowColorHint(); }
     }
 
     void ApplyResolution(object sender, EventArgs e) {
