@@ -132,9 +132,9 @@ static class Program
             && ShareCode.Parse("RRT-" + text.Substring(4)) == null, "junk, cut-off and license keys aren't share codes");
         // Sliders outside their range are clamped on parsing, Stretch is dropped when there is no
         // resolution, and a missing preset comes back null.
-        var short2 = ShareCode.Parse(new ShareCode { Color = new[] { 99, 0, 999, -5, 50 }, Stretch = true }.ToString());
-        Check(short2 != null && short2.Width == 0 && !short2.Stretch && short2.Preset == null
-            && short2.Color.SequenceEqual(new[] { 50, 50, 200, 0, 50 }), "share code without resolution or preset, out-of-range sliders clamped");
+        var bare = ShareCode.Parse(new ShareCode { Color = new[] { 99, 0, 999, -5, 50 }, Stretch = true }.ToString());
+        Check(bare != null && bare.Width == 0 && !bare.Stretch && bare.Preset == null
+            && bare.Color.SequenceEqual(new[] { 50, 50, 200, 0, 50 }), "share code without resolution or preset, out-of-range sliders clamped");
 
         // --- Presets edit exactly their own keys, nothing else ---
         // The game rewrites this file itself, so keys that don't exist in it, and
@@ -261,8 +261,8 @@ static class Program
         {
             var now = Res.Current(screens[s].DeviceName);
             Console.WriteLine("{0} ({1}), {2} modes", Res.Label(screens[s], s), screens[s].DeviceName, Res.Modes(screens[s].DeviceName).Count);
-            // Make with Hz 0 is assumed to keep the monitor's current refresh; the true argument
-            // appears to be a test-only change, so the desktop is left as it was.
+            // Make with Hz 0 keeps the monitor's current refresh, and true only tests the mode, so
+            // the desktop is left as it was.
             Check(Res.Change(screens[s].DeviceName, Res.Make(screens[s].DeviceName, now.dmPelsWidth, now.dmPelsHeight, 0, false), true) == 0, "driver accepts the current mode on " + screens[s].DeviceName);
         }
 
