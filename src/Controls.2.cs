@@ -138,11 +138,7 @@ class Picker : Painted
         Theme.Fill(g, box, radius, Anim.Mix(Theme.Field, Theme.Hover, Math.Max(hot * 0.7f, open * 0.55f)));
         // the focus ring sits inside the outline, not over it, so the control keeps
         // its light border as well as cueing focus
-        if (Ring)
-        {
-            RectangleF ringBox = RectangleF.Inflate(box, -1.5f, -1.5f);
-            Theme.Ring(g, ringBox, radius - 1.5f, Theme.Accent, 1.5f);
-        }
+        if (Ring) Theme.Ring(g, RectangleF.Inflate(box, -1.5f, -1.5f), radius - 1.5f, Theme.Accent, 1.5f);
 
         int arrowAt = Width - (Compact ? 17 : 22);
         // With Width 200 and Compact false, the arrow sits at x 178 and the text box spans x 14 to
@@ -353,25 +349,25 @@ class PickerList : Control
     }
 
     int Count { get { return owner.Items.Count; } }
-    float View { get { return Height - PickerList.Pad * 2; } }
+    float View { get { return Height - Pad * 2; } }
 
     /// <summary>
     /// Scroll stays between 0 and content minus view. With 20 rows and a 270 px view the maximum is
     /// 600 - 270 = 330.
     /// </summary>
-    float Clamp(float v) { return Math.Max(0, Math.Min(Math.Max(0, Count * PickerList.RowH - View), v)); }
+    float Clamp(float v) { return Math.Max(0, Math.Min(Math.Max(0, Count * RowH - View), v)); }
 
     public void ScrollToSelected()
     {
         // Centres the selected row: index 10 gives 300 - 135 + 15 = 180; no selection clamps to 0.
-        scroll = scrollTo = Clamp(owner.SelectedIndex * PickerList.RowH - View / 2 + PickerList.RowH / 2);
+        scroll = scrollTo = Clamp(owner.SelectedIndex * RowH - View / 2 + RowH / 2);
         Invalidate();
     }
 
     public void Wheel(int delta)
     {
         // Only the sign of delta counts: three rows per event, and a positive delta scrolls up.
-        scrollTo = Clamp(scrollTo - Math.Sign(delta) * PickerList.RowH * 3);
+        scrollTo = Clamp(scrollTo - Math.Sign(delta) * RowH * 3);
         Anim.Run(step);
     }
 
@@ -386,10 +382,10 @@ class PickerList : Control
     {
         // With no hover, movement starts from the selected index.
         hover = Math.Max(0, Math.Min(Count - 1, (hover < 0 ? owner.SelectedIndex : hover) + d));
-        float at = hover * PickerList.RowH;
+        float at = hover * RowH;
         // Scrolls just enough to bring the row fully into view.
         if (at < scrollTo) scrollTo = at;
-        else if (at + PickerList.RowH > scrollTo + View) scrollTo = at + PickerList.RowH - View;
+        else if (at + RowH > scrollTo + View) scrollTo = at + RowH - View;
         Anim.Run(step);
     }
 
@@ -397,7 +393,7 @@ class PickerList : Control
     {
         // Floor rather than a cast, so a y inside the top padding maps to -1 and not to row 0 (a
         // cast truncates -0.5 to 0).
-        int at = (int)Math.Floor((y - PickerList.Pad + scroll) / PickerList.RowH);
+        int at = (int)Math.Floor((y - Pad + scroll) / RowH);
         return at < 0 || at >= Count ? -1 : at;
     }
 
@@ -482,7 +478,7 @@ class PickerList : Control
         g.ResetClip();
 
         // scrollbar
-        float content = Count * PickerList.RowH;
+        float content = Count * RowH;
         if (content > View)
         {
             // The thumb is proportional with a 24 px minimum: a 270 px view over 600 px of content

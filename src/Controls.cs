@@ -104,12 +104,12 @@ class FlatButton : Painted
     {
         // Read before advancing, so the step that brings the ripple to 1 still reports motion and
         // gets one last frame drawn. From 0 at 0.05 a step, the ripple lasts 20 steps.
-        bool r = ripple < 1;
-        if (r) { ripple = Math.Min(1, ripple + 0.05f); Invalidate(); }
+        bool rippling = ripple < 1;
+        if (rippling) { ripple = Math.Min(1, ripple + 0.05f); Invalidate(); }
         // The non-short-circuit | runs every Ease call each step. With || the later eases would
         // stall whenever an earlier one reported motion.
         return base.Step() | Ease(ref sel, primary ? 1 : 0, 0.2f)
-            | Ease(ref press, down ? 1 : 0, 0.45f) | r;
+            | Ease(ref press, down ? 1 : 0, 0.45f) | rippling;
     }
 
     // Shrinks a little while pressed.
@@ -151,7 +151,7 @@ class FlatButton : Painted
         Graphics g = e.Graphics;
         g.Clear(BackColor);
         RectangleF r = Pressed();
-        float R = (r.Height / 2);
+        float R = r.Height / 2;
         Color fill;
         Color text = Color.White;
         if (live)
@@ -227,9 +227,9 @@ class Tile : FlatButton
         // Hover lifts an unselected tile 75% of the way toward the hover colour. A selected tile
         // is a 20% accent tint, rising to 28% under the cursor.
         Color unsel = Anim.Mix(Theme.Field, Theme.Hover, hot * .75f);
-        Color sel_ = Anim.Mix(Theme.Field, Theme.Accent, .2f + .08f * hot);
+        Color selected = Anim.Mix(Theme.Field, Theme.Accent, .2f + .08f * hot);
         Theme.Fill(g, r, 12, !Enabled ? Theme.Track
-            : Anim.Mix(Anim.Mix(unsel, sel_, sel), Theme.Track, press * .5f));
+            : Anim.Mix(Anim.Mix(unsel, selected, sel), Theme.Track, press * .5f));
         DrawRipple(g, r, 12);
 
         // Faint accent rim on the selected one
