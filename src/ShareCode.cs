@@ -63,9 +63,9 @@ class ShareCode {
 
     // An eight-bit check over the first eleven bytes; 31 is odd, so a
     // changed single byte always changes the end of the code.
-    static byte Sum(byte[] o) {
+    static byte Sum(byte[] data) {
         int sum = 0x5A;
-        for (int i = 0; i < 11; i++) sum = (sum * 31 + o[i]) & 0xFF;
+        for (int i = 0; i < 11; i++) sum = (sum * 31 + data[i]) & 0xFF;
         return (byte)sum;
     }
 }
